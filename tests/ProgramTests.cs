@@ -83,7 +83,7 @@ namespace SWSPDWN.Tests
         [Fact]
         public void RejectsBadInput()
         {
-            // No argument: the caller is told to use the EvviRio software, and nothing is written.
+            // No argument: the caller is told to use the EvviRio software.
             Start();
             WaitFor(() => Shown("Error"), "the Error box");
             Click("OK", () => process.HasExited);
@@ -154,7 +154,7 @@ namespace SWSPDWN.Tests
         {
             WaitFor(() =>
             {
-                string id = Xdotool("search --onlyvisible --name \"^" + name + "$\"").Split('\n')[0];
+                string id = Find(name).Split('\n')[0];
                 if (id.Length > 0)
                 {
                     Xdotool("mousemove --window " + id + " 5 5 click 1");
@@ -166,7 +166,15 @@ namespace SWSPDWN.Tests
 
         static bool Shown(string title)
         {
-            return Xdotool("search --onlyvisible --name \"^" + title + "$\"").Length > 0;
+            return Find(title).Length > 0;
+        }
+
+        /// <summary>
+        /// The ids of the visible windows with exactly that name, one a line.
+        /// </summary>
+        static string Find(string name)
+        {
+            return Xdotool("search --onlyvisible --name \"^" + name + "$\"");
         }
 
         static string Xdotool(string arguments)
