@@ -26,6 +26,8 @@ namespace SWSPDWN
 
         // the progress form is completely separate to ensure it 
         static Thread progressFormThread = null;
+        // set by the form thread once the progress form is shown and ready for Invoke
+        static volatile bool progressFormShown = false;
 
         /// <summary>
         /// Volatile because the UI thread sets it while the download threads and the main thread
@@ -456,6 +458,7 @@ namespace SWSPDWN
                 // and actually, it doesn't really matter anyway.
                 progressFormThread.IsBackground = true;
                 frmProgress = new frmProgress();
+                frmProgress.Shown += delegate { progressFormShown = true; };
                 StatusStrip strip = null;
 
                 foreach (FileDownload fd in fileDownloads)
@@ -464,9 +467,9 @@ namespace SWSPDWN
                 }
 
                 // The window height is the command panel plus one strip per download, using the
-                // height of the last strip created. With no downloads, strip stays null and this
-                // line throws.
-                frmProgress.ClientSize = new System.Drawing.Size(frmProgress.ClientSize.Width, frmProgress.panCommands.Height + strip.Height * fileDownloads.Count);
+                // height of the last strip created. With no downloads, strip stays null and only
+                // the command panel is shown.
+                frmProgress.ClientSize = new System.Drawing.Size(frmProgress.ClientSize.Width, frmProgress.panCommands.Height + (strip == null ? 0 : strip.Height) * fileDownloads.Count);
                 frmProgress.MinimumSize = new System.Drawing.Size(0, frmProgress.Height);
                 frmProgress.MaximumSize = new System.Drawing.Size(Screen.PrimaryScreen.WorkingArea.Width, frmProgress.Height);
 
@@ -475,13 +478,13 @@ namespace SWSPDWN
 
             progressFormThread.Start();
 
-            // Wait for the progress form to be created to avoid updating the form before it is available.
-            while (frmProgress == null || !frmProgress.Visible)
+            // Wait for the progress form to be shown to avoid updating the form before it is available.
+            while (!progressFormShown)
             {
                 System.Threading.Thread.Sleep(0);
             }
 
-            // The handler is attached from the main thread after the form is visible, and it runs
+            // The handler is attached from the main thread after the form is shown, and it runs
             // on the form thread.
             frmProgress.FormClosing += OnProgressFormClosing;
         }

@@ -53,6 +53,12 @@ namespace SWSPDWN.Tests
                 "Download 'a.bin' Downloaded Successfully to " + Dest("a.bin"),
                 "Download 'b.bin' Downloaded Successfully to " + Dest("b.bin"),
             }, File.ReadAllLines(Dest("smtdownResult.txt")));
+
+            // Blank lines alone list nothing to download, and the program still ends cleanly.
+            Start(WriteJob("", " "));
+            WaitFor(() => process.HasExited, "the program to end without a dialog");
+            Assert.Equal(0, process.ExitCode);
+            Assert.Empty(File.ReadAllText(Dest("smtdownResult.txt")));
         }
 
         [Fact]
