@@ -264,9 +264,9 @@ namespace SWSPDWN
                 }
                 Trace.TraceInformation("Download Instances created for Source ='{0}'\tDestination = '{1}'", s, d);
 
-                // IndexOf returns the first match, so two identical lines get the same ID and both
-                // update the same progress strip.
-                fileDownloads.Add(new FileDownload(new Uri(s), d, inputItemList.IndexOf(item), proxy == null ? null : proxy.Proxy));
+                // The ID is the line's position among the download lines, so two identical lines
+                // still get a strip each.
+                fileDownloads.Add(new FileDownload(new Uri(s), d, fileDownloads.Count, proxy == null ? null : proxy.Proxy));
             }
         }
 
