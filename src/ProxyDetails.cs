@@ -28,9 +28,9 @@ namespace SWSPDWN
 
                 // get the data and put it in the proper place
                 Regex reProxyAddress = new Regex(@"^ProxyAddress\s*=[\t\x20]*(?<ProxyAddress>\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture);
-                // The port may be empty, since \d* also matches nothing, and int.Parse would then
-                // throw a FormatException.
-                Regex rePortAddress = new Regex(@"^PortAddress\s*=[\t\x20]*(?<PortAddress>\d*)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture);
+                // An empty or non-numeric port does not match, and leaves the port at 0 as a
+                // missing key does.
+                Regex rePortAddress = new Regex(@"^PortAddress\s*=[\t\x20]*(?<PortAddress>\d+)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture);
                 Regex reUsername = new Regex(@"^Username\s*=[\t\x20]*(?<Username>\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture);
                 Regex rePassword = new Regex(@"^Password\s*=[\t\x20]*(?<Password>\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture);
                 // The key only has to appear at the start of a line; any value after it is
@@ -65,8 +65,8 @@ namespace SWSPDWN
         /// <param name="useDefaultCredentials"></param>
         public ProxyDetails(string proxyAddress, int portAddress, string username, string password, bool useDefaultCredentials)
         {
-            // An empty address or port 0 still builds a WebProxy, so a proxy file always gives a
-            // proxy object.
+            // Port 0 still builds a WebProxy, but an empty address gives no host for its URI and
+            // throws a UriFormatException.
             Proxy = new WebProxy(proxyAddress, portAddress);
 
             if (useDefaultCredentials)
