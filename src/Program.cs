@@ -420,7 +420,7 @@ namespace SWSPDWN
             FileDownload fd = obj as FileDownload;
             try
             {
-                fd.Completed += OnDownloadsCompleted;
+                fd.Completed += OnDownloadCompleted;
                 fd.Progress += OnProgressChanged;
                 fd.Download();
             }
@@ -585,7 +585,7 @@ namespace SWSPDWN
         /// </summary>
         /// <param name="s"></param>
         /// <param name="e"></param>
-        static void OnDownloadsCompleted(object s, FileDownload.CompletedArgs e)
+        static void OnDownloadCompleted(object s, FileDownload.CompletedArgs e)
         {
             lock (lockObject)
             {
